@@ -413,6 +413,7 @@ namespace Silverlight
 				if (isdisposed) return;
 				throw;
 			}
+			MakeDiskCache();
 		}
 		private void _OnGetResponse(IAsyncResult ar)
 		{
@@ -527,6 +528,8 @@ namespace Silverlight
 		
 		private void ChangeToXhttp()
 		{
+			Dispose();
+			FireEvent("xhttp", sendlen.ToString(), filelen.ToString());
 		}
 		
 		private void ReportProgress()
