@@ -62,7 +62,7 @@ namespace Silverlight
             try
             {
                 String errMsg = e.ExceptionObject.Message + e.ExceptionObject.StackTrace;
-                errMsg = errMsg.Replace('"', '\'').Replace("\r\n", @"\n");
+                errMsg = errMsg.Replace('"', '\'').Replace(Environment.NewLine, @"\n");
                 System.Windows.Browser.HtmlPage.Window.Eval("throw new Error(\"Unhandled Error in Silverlight 2 Application " + errMsg + "\");");
             }
             catch (Exception)

@@ -39,7 +39,19 @@ namespace UploadServer
             {
                 try
                 {
-                    while (true) Handle(_listener.GetContext());
+                    while (true)
+                    {
+                        HttpListenerContext context = _listener.GetContext();
+                        try
+                        {
+                            Handle(context);
+                        }
+                        catch (Exception e) when (e is IOException || e is HttpListenerException)
+                        {
+                            // The client dropped the request, as FileItem does when an upload is cancelled.
+                            Console.WriteLine(e.Message);
+                        }
+                    }
                 }
                 catch (Exception) when (!_listener.IsListening)
                 {
