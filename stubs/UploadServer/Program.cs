@@ -53,8 +53,9 @@ namespace UploadServer
                         }
                     }
                 }
-                catch (Exception) when (!_listener.IsListening)
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException)
                 {
+                    // Stop has closed the listener.
                 }
             }) { IsBackground = true }.Start();
         }
