@@ -32,10 +32,16 @@ namespace Tests
                 }
             };";
 
-        protected readonly StringWriter Out = new StringWriter();
+        private readonly StringWriter Out = new StringWriter();
         protected readonly StringWriter Error = new StringWriter();
         protected readonly string Folder = Directory.CreateTempSubdirectory().FullName;
         protected readonly int Port;
+
+        /// <summary>The console so far, read under the lock that Console.Out's writers (the server thread too) take.</summary>
+        protected string Output
+        {
+            get { lock (Console.Out) return Out.ToString(); }
+        }
 
         protected Host()
         {
@@ -120,7 +126,7 @@ namespace Tests
 
         protected string[] ServerLines(string key)
         {
-            return Out.ToString().Split('\n').Where(line => line.StartsWith(key + " ")).Select(line => line.Trim()).ToArray();
+            return Output.Split('\n').Where(line => line.StartsWith(key + " ")).Select(line => line.Trim()).ToArray();
         }
     }
 }

@@ -55,7 +55,7 @@ namespace Tests
             Open();
             Js("scope.verify = false");
             Click(NewFile("a.txt", 10));
-            Assert.DoesNotContain("Open file dialog", Out.ToString());
+            Assert.DoesNotContain("Open file dialog", Output);
             Assert.Equal("", Js("scope.selects.join()"));
         }
 
@@ -65,7 +65,7 @@ namespace Tests
             Open();
             Js("delete scope.OnSilverlightVerify");
             Click(NewFile("a.txt", 10));
-            Assert.Contains("Failed to call javascript OnSilverlightVerify", Out.ToString());
+            Assert.Contains("Failed to call javascript OnSilverlightVerify", Output);
             Assert.Equal("OK", Js("scope.selects.join()"));
         }
 
@@ -85,7 +85,7 @@ namespace Tests
             Open();
             Js("uploader.SetExtensions('jpg,png')");
             Click("");
-            Assert.Contains("(filter: *.jpg;*.png|*.jpg;*.png)", Out.ToString());
+            Assert.Contains("(filter: *.jpg;*.png|*.jpg;*.png)", Output);
         }
 
         [Fact]
