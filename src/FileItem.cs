@@ -25,8 +25,8 @@ namespace Silverlight
 		DateTime dtstart;
 		string boundary;
 		bool isdisposed = false;
-		int filelen = 0;
-		int sendlen = 0;
+		long filelen = 0;
+		long sendlen = 0;
 		int partlen = 0;
 		int currlen = 0;
 		byte[] buffer = new byte[256 * 1024];
@@ -79,7 +79,7 @@ namespace Silverlight
 			uri = new Uri(url);
 			
 			boundary = "--------" + Guid.NewGuid().ToString();
-			this.filelen = (int)info.Length;
+			this.filelen = info.Length;
 			StringBuilder sb;
 			
 			sb = new StringBuilder();
@@ -141,7 +141,7 @@ namespace Silverlight
 						req.BeginGetResponse(WrapCallback(delegate(IAsyncResult getresar)
 						{
 							if(isdisposed) return;
-							HttpWebResponse res;
+							HttpWebResponse res = null;
 							try
 							{
 								res = (HttpWebResponse)req.EndGetResponse(getresar);
@@ -150,12 +150,13 @@ namespace Silverlight
 									{
 										// The reply must be a bare decimal count; anything else
 										// throws and is reported as an io error.
-										this.sendlen = int.Parse(sr.ReadToEnd());
+										this.sendlen = long.Parse(sr.ReadToEnd());
 									}
 									res.Close();
 							}
 							catch(Exception e)
 							{
+								if (res != null) res.Close();
 								FireEvent("error", "io", e.Message);
 								return;
 							}
@@ -236,7 +237,7 @@ namespace Silverlight
 				req.Headers["GartaTra.AjaxUploader.Silverlight"] = "1";
 				// The last part is the remainder: filelen 300 KB, sendlen 256 KB and partlen 64 KB
 				// give 44 KB.
-				currlen = Math.Min(filelen - sendlen, partlen);
+				currlen = (int)Math.Min(filelen - sendlen, partlen);
 				req.Headers["GartaTra.AjaxUploader.PartialSize"] = currlen.ToString();
 				// An upload that fits in one request carries no Partial header. Otherwise Start,
 				// Part or Last marks the piece; ending exactly at filelen counts as Last.
@@ -283,7 +284,7 @@ namespace Silverlight
 			long portpos = stream.Position;
 			try
 			{
-				int readcount = Math.Min(filelen - sendlen, partlen);
+				int readcount = (int)Math.Min(filelen - sendlen, partlen);
 				int count = 0;
 
 				while(count < readcount)
@@ -333,6 +334,7 @@ namespace Silverlight
 			// Dispose may have run while the stream was being obtained; nothing is written then.
 			if (isdisposed) return;
 			
+			long partstart = sendlen;
 			try
 			{
 				reqstream.Write(prefix, 0, prefix.Length);
@@ -363,7 +365,7 @@ namespace Silverlight
 				}
 				
 				// sendlen moves forward before the server answers; every path below that switches
-				// to Xhttp subtracts currlen again, so the part counts as unsent.
+				// to Xhttp takes it back to the part's start, so the part counts as unsent.
 				sendlen += currlen;
 				
 				reqstream.Write(suffix, 0, suffix.Length);
@@ -392,7 +394,7 @@ namespace Silverlight
 			{
 				if (uploader.AutoUseXhttp)
 				{
-					sendlen -= currlen;
+					sendlen = partstart;
 					ChangeToXhttp();
 					return;
 				}

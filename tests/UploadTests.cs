@@ -38,6 +38,14 @@ namespace Tests
             string[] events = EventsUntil("response");
             Assert.Equal("response Error: the upload passes 100000 bytes ", events.Last());
             Assert.Equal(2, ServerLines("id=1").Length);
+
+            // A file past 4 GB is sent from its real length, not a truncated one.
+            Open();
+            string huge = NewFile("huge.bin", 0);
+            using (FileStream file = File.OpenWrite(huge)) file.SetLength((4L << 30) + 100);
+            Upload(huge, "upload?id=2");
+            Assert.Equal(new[] { "progress 0 4294967396", "response Error: the upload passes 100000 bytes " }, EventsUntil("response"));
+            Assert.Equal(new[] { "id=2 Start 1048576" }, ServerLines("id=2"));
         }
 
         [Fact]
