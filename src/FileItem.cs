@@ -281,7 +281,7 @@ namespace Silverlight
 		/// </summary>
 		void MakeDiskCache()
 		{
-			long portpos = stream.Position;
+			long startpos = stream.Position;
 			try
 			{
 				int readcount = (int)Math.Min(filelen - sendlen, partlen);
@@ -307,7 +307,7 @@ namespace Silverlight
 			}
 			finally
 			{
-				stream.Seek(portpos, SeekOrigin.Begin);
+				stream.Seek(startpos, SeekOrigin.Begin);
 			}
 		}
 		private void _OnGetRequestStream(IAsyncResult ar)
