@@ -536,9 +536,7 @@ namespace Silverlight
 		
 		private void ReportProgress()
 		{
-			DateTime now = DateTime.Now;
-			TimeSpan ts = now - _lastreporttime;
-			_lastreporttime = now;
+			_lastreporttime = DateTime.Now;
 			FireEvent("progress", sendlen.ToString(), filelen.ToString());
 	
 		}
