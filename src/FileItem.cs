@@ -632,7 +632,7 @@ namespace Silverlight
 		static string JSEncodeReplace(Match m)
 		{
 		    string digits = "0123456789ABCDEF";
-		    int ascii = (int)m.Value[0];
+		    int ascii = m.Value[0];
 		    int right = ascii & 0xF;
 		    int left = (ascii & 0xF0) >> 4;
 		    return @"\x" + digits[left]+digits[right];
